@@ -163,4 +163,69 @@ public class BuildTests : IDisposable
         var e = Assert.Throws<TargetInvocationException>(() => Sound(new byte[512], 510, quiet));
         Assert.Equal("Voice sample length mismatch.", e.InnerException.Message);
     }
+
+    /// <summary>
+    /// Answers the message box with this title on the form's thread, then waits for the build's
+    /// controls to come back.
+    /// </summary>
+    private static async Task Dismiss(string title, Control build)
+    {
+        bool seen = false;
+        for (int wait = 0; wait < 1200 && !build.Enabled; wait++, await Task.Delay(100))
+            foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
+                if (f.Text == title) { f.DialogResult = DialogResult.OK; seen = true; }
+        Assert.True(seen && build.Enabled, title);
+    }
+
+    private static async Task Drive(Form form, string folder)
+    {
+        TextBox[] fields = (TextBox[])form.GetType().GetField("fields", Hidden).GetValue(form);
+        Label info = (Label)form.GetType().GetField("info", Hidden).GetValue(form);
+        ProgressBar bar = (ProgressBar)form.GetType().GetField("bar", Hidden).GetValue(form);
+        Button build = form.Controls.OfType<Button>().Single(b => b.Text == "Build Saturn Disc");
+        List<string> shown = new List<string>();
+        info.TextChanged += delegate { shown.Add(bar.Value + " " + info.Text); };
+
+        build.PerformClick();
+        Assert.Equal("Select both input files and an output folder.", info.Text);
+        Assert.Empty(Directory.GetFileSystemEntries(folder));
+
+        fields[0].Text = Sample("samsho2.zip"); fields[1].Text = "\"" + Sample("NGCD.cue") + "\" "; fields[2].Text = folder;
+        build.PerformClick();
+        Assert.False(build.Enabled || fields[0].Enabled);
+        form.Close();
+        Assert.True(form.Visible && !form.IsDisposed);
+        await Dismiss("Build complete", build);
+        Verified(folder);
+        Assert.Contains("3 Verifying arcade ROM files", shown);
+        Assert.Equal("100 Done. ISO, CUE and all 39 audio tracks verified.", shown.Last());
+
+        build.PerformClick();
+        await Dismiss("Build failed", build);
+        Assert.Equal("Build failed. Check your files and try again.", info.Text);
+        Assert.True(build.Enabled && fields.All(f => f.Enabled));
+    }
+
+    [Fact]
+    public void FormBuildsOnItsWorker()
+    {
+        string folder = Folder();
+        Exception failure = null;
+        Thread thread = new Thread(delegate()
+        {
+            Form form = (Form)Activator.CreateInstance(Program.GetNestedType("Wizard", BindingFlags.NonPublic), true);
+            form.Shown += async delegate
+            {
+                try { await Drive(form, folder); }
+                catch (Exception e) { failure = e; }
+                form.Close();
+            };
+            Application.Run(form);
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        bool ended = thread.Join(300000);
+        if (failure != null) throw failure;
+        Assert.True(ended);
+    }
 }
