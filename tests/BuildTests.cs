@@ -190,7 +190,13 @@ public class BuildTests : IDisposable
         Assert.Equal("Select both input files and an output folder.", info.Text);
         Assert.Empty(Directory.GetFileSystemEntries(folder));
 
-        fields[0].Text = Sample("samsho2.zip"); fields[1].Text = "\"" + Sample("NGCD.cue") + "\" "; fields[2].Text = folder;
+        // A quoted pasted path, a drop of two files (the first is kept) and a typed folder.
+        fields[0].Text = "\"" + Sample("samsho2.zip") + "\" ";
+        DragEventArgs drop = new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { Sample("NGCD.cue"), Sample("NGCD.bin") }), 0, 0, 0, DragDropEffects.All, DragDropEffects.None);
+        foreach (string step in new[] { "OnDragEnter", "OnDragDrop" }) typeof(Control).GetMethod(step, Hidden).Invoke(fields[1], new object[] { drop });
+        Assert.Equal(DragDropEffects.Copy, drop.Effect);
+        Assert.Equal(Sample("NGCD.cue"), fields[1].Text);
+        fields[2].Text = folder;
         build.PerformClick();
         Assert.False(build.Enabled || fields[0].Enabled);
         form.Close();
