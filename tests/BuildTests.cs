@@ -123,7 +123,7 @@ public class BuildTests : IDisposable
             new { Args = new[] { Zip((n, b) => { if (n == "063-c7.bin") b[5] ^= 1; return b; }), cue, null }, Error = "ROM checksum mismatch: 063-c7.bin" },
             new { Args = new[] { Zip((n, b) => n == "063-v4.bin" ? null : b), cue, null }, Error = "Missing ROM file: 063-v4.bin" },
             new { Args = new[] { alone, cue, null }, Error = "Missing 000-lo.lo. Place a neogeo.zip containing this file next to your arcade ROM ZIP." },
-            new { Args = new[] { zip, Sample("samsho2.zip"), null }, Error = "Select the original Neo Geo CD CUE or full-disc BIN." },
+            new { Args = new[] { zip, zip, null }, Error = "Select the original Neo Geo CD CUE or full-disc BIN." },
             new { Args = new[] { zip, Path.Combine(disc, "other.cue"), null }, Error = "All BIN files must be in the same folder as the CUE file." },
             new { Args = new[] { zip, Path.Combine(disc, "two.cue"), null }, Error = "Select a Neo Geo CD image with one BIN or 40 separate BIN files." },
             new { Args = new[] { zip, Path.Combine(disc, "forty.cue"), null }, Error = "Neo Geo CD file not found: " + Path.Combine(disc, "t1.bin") },
