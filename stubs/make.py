@@ -21,12 +21,13 @@ iso = bytearray(ISO)
 # table words count 256-byte blocks in the voice ROMs, which sit 0x200000 apart; the end is inclusive.
 filters = {11025: [1 << 22] * 4, 22050: [1 << 21, 1 << 22, 1 << 22, 1 << 22, 1 << 21]}
 voices, dest = [], SOUND
+move = lambda n: (-1 if n & 8 else 1) * (2, 6)[n & 1]
 for i in range(12):
     k, blocks, rate = i % 4, rnd.randrange(2, 9), (11025, 22050)[i // 4 % 2]
     at, value, nibbles = 0x10000 * (i // 4 + 1), 0, []
     for _ in range(blocks * 512):
-        n = rnd.choice([n for n in (0, 1, 8, 9) if abs(value + (-1 if n & 8 else 1) * (2, 6)[n & 1]) <= 7])
-        value += (-1 if n & 8 else 1) * (2, 6)[n & 1]
+        n = rnd.choice([n for n in (0, 1, 8, 9) if abs(value + move(n)) <= 7])
+        value += move(n)
         nibbles.append(n)
     roms[12 + k][at:at + blocks * 256] = bytes(nibbles[j] << 4 | nibbles[j + 1] for j in range(0, len(nibbles), 2))
     start = (k * 0x200000 + at) // 256
@@ -96,12 +97,12 @@ for zip_name, members in (("samsho2.zip", range(1, 16)), ("neogeo.zip", [0])):
         for m in members: z.writestr(zipfile.ZipInfo(names[m], (2026, 1, 1, 0, 0, 0)), roms[m], zipfile.ZIP_DEFLATED)
 
 # NGCD.cue names one BIN a track; track 2's BIN has two extra leading sectors, which Build skips.
-data = rnd.randbytes(SECTOR * 16)
+track1 = rnd.randbytes(SECTOR * 16)
 bins = ["NGCD (Track %02d).bin" % t for t in range(1, 41)]
-write(bins[0], data)
+write(bins[0], track1)
 for t in range(39): write(bins[t + 1], (rnd.randbytes(SECTOR * 2) if t == 0 else b"") + audio[t])
 write("NGCD.cue", "".join('FILE "%s" BINARY\r\n  TRACK %02d %s\r\n    INDEX 01 00:00:00\r\n' % (b, t + 1, "AUDIO" if t else "MODE1/2352") for t, b in enumerate(bins)).encode())
 with open(os.path.join(OUT, "NGCD.bin"), "wb") as f:
-    f.write(data)
+    f.write(track1)
     for t in range(39): f.seek(offsets[t]); f.write(audio[t])
     f.truncate(DISC)
