@@ -308,7 +308,7 @@ internal sealed class FirstBuild
         List<string> list = new List<string>();
         // Reads the cue sheet in the system's default ANSI code page and keeps only FILE lines
         // marked BINARY, with or without quotes.
-        foreach (string line in File.ReadLines(path, System.Text.Encoding.Default))
+        foreach (string line in File.ReadLines(path, Encoding.Default))
         {
             Match match = Regex.Match(line, @"^\s*FILE\s+""?(.+?)""?\s+BINARY\s*$", RegexOptions.IgnoreCase);
             if (match.Success)
