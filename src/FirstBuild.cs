@@ -495,7 +495,7 @@ internal sealed class FirstBuild
             bar = new ProgressBar { Left = 32, Top = 374, Width = 588, Height = 8 };
             Controls.Add(bar);
             info = Caption("Drag and drop files or click Browse. Allow at least 750 MB of free space.", 32, 395, 600, 30, 10, gold);
-            ButtonAt("Build Saturn Disc", 32, 435, 588, 48, Color.FromArgb(165, 48, 42)).Click += new EventHandler(Start);
+            ButtonAt("Build Saturn Disc", 32, 435, 588, 48, Color.FromArgb(165, 48, 42)).Click += Start;
             // Blocks closing while a build runs, since the worker thread would otherwise call
             // Invoke on a disposed form.
             FormClosing += delegate(object s, FormClosingEventArgs e) { if (working) e.Cancel = true; };
